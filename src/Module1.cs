@@ -25,9 +25,9 @@ internal partial class Module1
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void** __onexitbegin_app_domain;
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void** __onexitend_app_domain;
     [FixedAddressValueType]
     internal static unsafe void* gcHandleCookie;
     [FixedAddressValueType]
@@ -45,94 +45,72 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     public static extern unsafe void* EncodePointer(void* Ptr);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int StoreTaskState(NativeTypes.ITaskState** ppState, ScaleOffsetTransform* transform);
+    internal static unsafe partial int StoreTaskState(NativeTypes.ITaskState** ppState, ScaleOffsetTransform* transform);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int StoreTaskState(NativeTypes.ITaskState** ppState, DrawPixelGridTransform* transform);
+    internal static unsafe partial int StoreTaskState(NativeTypes.ITaskState** ppState, DrawPixelGridTransform* transform);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern int ClampValue(int value, int minimum, int maximum);
+    internal static partial int ClampValue(int value, int minimum, int maximum);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int ApplyJetColors(NativeTypes.CImg* src, NativeTypes.CImg* dst);
+    internal static unsafe partial int ApplyJetColors(NativeTypes.CImg* src, NativeTypes.CImg* dst);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int ClearImage(NativeTypes.CImg* image, tagRECT* rect);
+    internal static unsafe partial int ClearImage(NativeTypes.CImg* image, tagRECT* rect);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe byte* BytePixelPointer(NativeTypes.CImg* image, int x, int y);
+    internal static unsafe partial byte* BytePixelPointer(NativeTypes.CImg* image, int x, int y);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe byte* FloatPixelPointer(NativeTypes.CImg* image, int x, int y);
+    internal static unsafe partial byte* FloatPixelPointer(NativeTypes.CImg* image, int x, int y);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int ConvertImage(NativeTypes.CImg* dst, NativeTypes.CImg* src, [MarshalAs(UnmanagedType.U1)] bool bypassCache);
+    internal static unsafe partial int ConvertImage(NativeTypes.CImg* dst, NativeTypes.CImg* src, [MarshalAs(UnmanagedType.U1)] bool bypassCache);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int BandCount(NativeTypes.CImgInfo* info);
+    internal static unsafe partial int BandCount(NativeTypes.CImgInfo* info);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int ImageHeight(NativeTypes.CImg* image);
+    internal static unsafe partial int ImageHeight(NativeTypes.CImg* image);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int ImageWidth(NativeTypes.CImg* image);
+    internal static unsafe partial int ImageWidth(NativeTypes.CImg* image);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int ScaleOffsetImage(NativeTypes.CImg* dst, NativeTypes.CImg* src, float scale, float offset);
+    internal static unsafe partial int ScaleOffsetImage(NativeTypes.CImg* dst, NativeTypes.CImg* src, float scale, float offset);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern float HalfFloatMaxValue();
+    internal static partial float HalfFloatMaxValue();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern float DoubleMaxValue();
+    internal static partial float DoubleMaxValue();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern float FloatMaxValue();
+    internal static partial float FloatMaxValue();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern ushort UInt16MaxValue();
+    internal static partial ushort UInt16MaxValue();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern byte ByteMaxValue();
+    internal static partial byte ByteMaxValue();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern short Int16MaxValue();
+    internal static partial short Int16MaxValue();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern sbyte SByteMaxValue();
+    internal static partial sbyte SByteMaxValue();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* Allocate(uint size);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void Free(void* memory);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", EntryPoint = "_cexit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
 
@@ -1059,7 +1037,7 @@ internal partial class Module1
     /// capacity in entries. Returns 0 when func is stored and -1 otherwise.
     /// </summary>
     [SecurityCritical]
-    internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
+    internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e)
     {
         delegate*<void> registered = null;
         // A null callback is rejected before the lock is taken, so nothing is appended.
@@ -1074,49 +1052,45 @@ internal partial class Module1
             {
                 try
                 {
-                    delegate*<void>* begin = (delegate*<void>*)DecodePointer(*__ponexitbegin_e);
-                    delegate*<void>* end = (delegate*<void>*)DecodePointer(*__ponexitend_e);
+                    void** begin = (void**)DecodePointer(*__ponexitbegin_e);
+                    void** end = (void**)DecodePointer(*__ponexitend_e);
                     int usedBytes = (int)((nint)end - (nint)begin);
                     // The list is grown only when it is full: size minus one is below the used
-                    // entry count, which is the used byte count divided by four, the pointer width
-                    // this code assumes. A size of zero wraps to uint.MaxValue, so a zero-sized
-                    // list is never grown here.
-                    if (*__pexit_list_size - 1u < (uint)usedBytes >> 2)
+                    // entry count, which is the used byte count divided by the pointer size. A
+                    // size of zero wraps to uint.MaxValue, so a zero-sized list is never grown here.
+                    if (*__pexit_list_size - 1u < (uint)usedBytes / (uint)sizeof(void*))
                     {
                         try
                         {
-                            // Preferred growth doubles the byte count but adds at most 2048 bytes
-                            // (512 entries). For example, 32 entries give 128 bytes, which grow to
-                            // 256 bytes and 64 entries.
-                            uint bytes = *__pexit_list_size * 4u;
-                            uint growth = bytes < 2048u ? bytes : 2048u;
+                            // Preferred growth doubles the list but adds at most 512 entries. For
+                            // example, 32 entries grow to 64.
+                            uint bytes = *__pexit_list_size * (uint)sizeof(void*);
+                            uint growth = bytes < 512u * (uint)sizeof(void*) ? bytes : 512u * (uint)sizeof(void*);
                             IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(bytes + growth)));
-                            end = (delegate*<void>*)((nint)grown.ToPointer() + usedBytes);
-                            begin = (delegate*<void>*)grown.ToPointer();
+                            end = (void**)((nint)grown.ToPointer() + usedBytes);
+                            begin = (void**)grown.ToPointer();
                             uint size = *__pexit_list_size;
                             *__pexit_list_size = size + (512u < size ? 512u : size);
                         }
                         catch (OutOfMemoryException)
                         {
-                            // If the larger request fails, the fallback asks for only two more
-                            // entries' worth of bytes. The size still grows by four entries, so
-                            // the recorded size can run ahead of the real block.
-                            IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4u + 8u)));
+                            // If the larger request fails, the fallback asks for four more entries.
+                            IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)((*__pexit_list_size + 4u) * (uint)sizeof(void*))));
                             // The end pointer is rebased by keeping its offset from the old begin,
                             // because the reallocation may move the block.
-                            end = (delegate*<void>*)((nint)grown.ToPointer() - (nint)begin + (nint)end);
-                            begin = (delegate*<void>*)grown.ToPointer();
+                            end = (void**)((nint)grown.ToPointer() - (nint)begin + (nint)end);
+                            begin = (void**)grown.ToPointer();
                             *__pexit_list_size = *__pexit_list_size + 4u;
                         }
                     }
-                    *end = func;
+                    *end = (void*)func;
                     // Both list pointers are stored encoded. Every reader has to call
                     // DecodePointer before using them, and every writer has to call EncodePointer,
                     // or the stored values cannot be compared or followed.
                     end++;
                     registered = func;
-                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer((void*)begin);
-                    *__ponexitend_e = (delegate*<void>*)EncodePointer((void*)end);
+                    *__ponexitbegin_e = (void**)EncodePointer((void*)begin);
+                    *__ponexitend_e = (void**)EncodePointer((void*)end);
                 }
                 catch (OutOfMemoryException)
                 {
@@ -1145,10 +1119,9 @@ internal partial class Module1
         // calls just add a reference and return 0.
         if (IsFirstRefLock())
         {
-            // The block holds 128 bytes, which at four bytes per entry matches the capacity of 32
-            // set just below.
-            IntPtr block = Marshal.AllocHGlobal(128);
-            processExitListBegin = (delegate*<void>*)EncodePointer(block.ToPointer());
+            // The block holds 32 pointer-sized entries, the capacity set just below.
+            IntPtr block = Marshal.AllocHGlobal(32 * sizeof(void*));
+            processExitListBegin = (void**)EncodePointer(block.ToPointer());
             processExitListEnd = processExitListBegin;
             processExitListSize = 32u;
             result = 1;
@@ -1164,8 +1137,8 @@ internal partial class Module1
         // when the list was already set up.
         if (IsFirstRefLock())
         {
-            IntPtr block = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(block.ToPointer());
+            IntPtr block = Marshal.AllocHGlobal(32 * sizeof(void*));
+            __onexitbegin_app_domain = (void**)EncodePointer(block.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }

@@ -40,6 +40,16 @@ namespace msclr.interop
         }
 
         /// <summary>
+        /// A native wide copy of the string (null for null), valid until this context is disposed.
+        /// </summary>
+        public unsafe char* marshal_as(string _from_object)
+        {
+            char* _to_object;
+            _clean_up_list.AddLast(new UnmanagedString(&_to_object, _from_object));
+            return _to_object;
+        }
+
+        /// <summary>
         /// Disposes only the entries that implement IDisposable; other entries are skipped.
         /// </summary>
         private void DestroyCore()
@@ -416,9 +426,33 @@ namespace Microsoft.Research.NativeImage
             }
         }
 
+        /// <summary>
+        /// Keeps the VT library initialised while the image lives; no image is held yet.
+        /// </summary>
+        protected unsafe NativeImageBase()
+        {
+            vtrm_ = new VtResourceManagerHandle();
+            image_ = new ImageReaderWriterHandle();
+            NativeTypes.CVTResourceManagerInit* init = (NativeTypes.CVTResourceManagerInit*)Module1.@new((uint)sizeof(NativeTypes.CVTResourceManagerInit));
+            vtrm_.Reset(init != null ? Module1.InitResourceManager(init) : null);
+            ClearMinMaxValue();
+        }
+
         private void DestroyCore()
         {
             FinalizeCore();
+        }
+
+        /// <summary>
+        /// Records the range of all elements of level 0 of the image, once its pixels are read.
+        /// </summary>
+        protected unsafe void UpdateMinMaxValue()
+        {
+            double min, max;
+            NativeImageHelpers.ThrowIfHRFailed(Module1.GetMinMax((NativeTypes.IImageReader*)IImageReader.ToPointer(), &min, &max));
+            minElementValue_ = min;
+            maxElementValue_ = max;
+            minMaxComputed_ = true;
         }
 
         /// <summary>
@@ -1007,6 +1041,7 @@ namespace Microsoft.Research.NativeImage
         {
             SetExternallyManagedImage((NativeTypes.IImageReaderWriter*)Module1.gtp(this.images_.Get(), (uint)currentFrame_));
             NativeImageHelpers.ThrowIfHRFailed(BuildMipMap(0));
+            UpdateMinMaxValue();
         }
     }
 }

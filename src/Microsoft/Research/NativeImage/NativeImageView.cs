@@ -41,10 +41,6 @@ namespace Microsoft.Research.NativeImage
 
         // intrinsic size of the pixel buffer (in pixels)
         private int width_; 
-        /// <summary>
-        /// Not updated in the code shown here, so PixelWidth and PixelHeight report whatever the
-        /// other parts of this partial class set.
-        /// </summary>
         private int height_;
 
 
@@ -185,8 +181,10 @@ namespace Microsoft.Research.NativeImage
             get { return this.colorMapName_; }
             set
             {
-                // A change from a name to null does not mark the view dirty; only a change to a
-                // non-null name that differs does.
+                if (this.colorMapName_ != null && value == null)
+                {
+                    this.isDirty_ = true;
+                }
                 if (this.colorMapName_ == null && value != null)
                 {
                     this.isDirty_ = true;
@@ -344,8 +342,10 @@ namespace Microsoft.Research.NativeImage
             }
             set
             {
-                // Unlike the other parameters, this does not set isDirty_, so toggling the grid
-                // does not by itself cause the view to be recomputed.
+                if (gridEnabled_ != value)
+                {
+                    isDirty_ = true;
+                }
                 gridEnabled_ = value;
             }
         }

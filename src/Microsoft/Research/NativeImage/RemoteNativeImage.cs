@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace Microsoft.Research.NativeImage
 {
@@ -44,6 +45,44 @@ namespace Microsoft.Research.NativeImage
                 base.Dispose(true);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Reads the pixels from the other process into the image, made on the first call. Throws
+        /// ApplicationException when the process or its memory cannot be read.
+        /// </summary>
+        public unsafe override bool Reload()
+        {
+            NativeTypes.CImg* image = (NativeTypes.CImg*)GetImage();
+            if (image == null)
+            {
+                image = Module1.CreateImage(type_, width_, height_);
+                NativeImageHelpers.ThrowIfHRFailed(image == null ? Module1.E_OUTOFMEMORY : 0);
+                SetImage((NativeTypes.IImageReaderWriter*)image);
+            }
+            void* process = Native.OpenProcess(Native.PROCESS_VM_READ, false, processId_);
+            if (process == null)
+            {
+                NativeImageHelpers.ThrowIfHRFailed(Marshal.GetHRForLastWin32Error());
+            }
+            try
+            {
+                long rowBytes = Module1.BytePixelPointer(image, width_, 0) - Module1.BytePixelPointer(image, 0, 0);
+                for (int row = 0; row < height_; row++)
+                {
+                    void* address = (void*)(pixelAddress_ + (ulong)((long)row * numStrideBytes_));
+                    if (!Native.ReadProcessMemory(process, address, Module1.BytePixelPointer(image, 0, row), (UIntPtr)(ulong)rowBytes, null))
+                    {
+                        NativeImageHelpers.ThrowIfHRFailed(Marshal.GetHRForLastWin32Error());
+                    }
+                }
+            }
+            finally
+            {
+                Native.CloseHandle(process);
+            }
+            UpdateMinMaxValue();
+            return true;
         }
 
         /// <summary>
