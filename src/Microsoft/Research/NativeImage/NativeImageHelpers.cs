@@ -1,7 +1,18 @@
+using System.Runtime.InteropServices;
+
 namespace Microsoft.Research.NativeImage
 {
     public static partial class NativeImageHelpers
     {
+        /// <summary>
+        /// HRESULT_FROM_WIN32 of the error that the last kernel32 call left.
+        /// </summary>
+        internal static int HRFromLastWin32Error()
+        {
+            int error = Marshal.GetLastWin32Error();
+            return error <= 0 ? error : unchecked((int)0x80070000 | (error & 0xFFFF));
+        }
+
         /// <summary>
         /// A readable message for the HRESULT; isIO words it for reading a file.
         /// </summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -77,7 +76,7 @@ namespace Microsoft.Research.NativeImage
                 }
                 if (this.sharedMemory_ == null)
                 {
-                    hr = Marshal.GetHRForLastWin32Error();
+                    hr = NativeImageHelpers.HRFromLastWin32Error();
                 }
                 else
                 {

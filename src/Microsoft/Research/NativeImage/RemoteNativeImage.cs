@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Microsoft.Research.NativeImage
 {
@@ -63,7 +62,7 @@ namespace Microsoft.Research.NativeImage
             void* process = Native.OpenProcess(Native.PROCESS_VM_READ, false, processId_);
             if (process == null)
             {
-                NativeImageHelpers.ThrowIfHRFailed(Marshal.GetHRForLastWin32Error());
+                NativeImageHelpers.ThrowIfHRFailed(NativeImageHelpers.HRFromLastWin32Error());
             }
             try
             {
@@ -73,7 +72,7 @@ namespace Microsoft.Research.NativeImage
                     void* address = (void*)(pixelAddress_ + (ulong)((long)row * numStrideBytes_));
                     if (!Native.ReadProcessMemory(process, address, Module1.BytePixelPointer(image, 0, row), (UIntPtr)(ulong)rowBytes, null))
                     {
-                        NativeImageHelpers.ThrowIfHRFailed(Marshal.GetHRForLastWin32Error());
+                        NativeImageHelpers.ThrowIfHRFailed(NativeImageHelpers.HRFromLastWin32Error());
                     }
                 }
             }
