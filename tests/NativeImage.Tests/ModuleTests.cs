@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace NativeImage.Tests
@@ -18,6 +20,7 @@ namespace NativeImage.Tests
         {
             Assert.True(Module1.IsStartupComplete());
             Assert.Equal(1, Module1.unloadRegistrations);
+            Assert.Contains(c.ModuleUninitializer._ModuleUninitializer.Cast<EventHandler>(), handler => handler.Method.Name == "OnDomainUnload");
 
             fixed (uint* size = &Module1.__exit_list_size_app_domain)
             fixed (void*** end = &Module1.__onexitend_app_domain)
