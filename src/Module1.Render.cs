@@ -286,7 +286,7 @@ internal partial class Module1
         return hr;
     }
 
-    private static unsafe void DeleteImage(NativeTypes.CImg* image)
+    internal static unsafe void DeleteImage(NativeTypes.CImg* image)
     {
         if (image != null)
         {

@@ -54,8 +54,7 @@ namespace NativeImage.Tests
             {
                 pixels[i] = Module1.BytePixelPointer(copy, 0, 0)[i];
             }
-            Module1.DestroyImage((NativeTypes.IImageReaderWriter*)copy);
-            Module1.delete(copy);
+            Module1.DeleteImage(copy);
             return pixels;
         }
 
