@@ -54,7 +54,8 @@ namespace NativeImage.Tests
         {
             string path = TestImages.WritePng(Path.Combine(TestImages.NewFolder(), "image.png"), 2,
                 Color.FromArgb(10, 20, 30), Color.FromArgb(50, 60, 70), Color.FromArgb(90, 100, 110), Color.FromArgb(130, 140, 150));
-            using (LocalNativeImage image = new LocalNativeImage(path))
+            LocalImage image = new LocalImage(path);
+            using (image)
             {
                 // B, G, R, A
                 Assert.Equal(new byte[] { 30, 20, 10, 255, 70, 60, 50, 255, 110, 100, 90, 255, 150, 140, 130, 255 }, TestImages.Pixels(image));
@@ -66,7 +67,19 @@ namespace NativeImage.Tests
                 Assert.True(image.Reload());
                 Assert.Equal(new byte[] { 3, 2, 1, 255 }, TestImages.Pixels(image));
                 Assert.Equal(1, image.MinElementValue);
+                Assert.NotEqual(IntPtr.Zero, image.ImagePointer(true));
             }
+            Assert.Equal(IntPtr.Zero, image.ImagePointer(false));
+            Assert.Throws<ObjectDisposedException>(() => image.ImagePointer(true));
+        }
+
+        private class LocalImage : LocalNativeImage
+        {
+            public LocalImage(string path) : base(path)
+            {
+            }
+
+            public IntPtr ImagePointer(bool throwIfNull) => GetImageIntPtr(throwIfNull);
         }
 
         [Fact]

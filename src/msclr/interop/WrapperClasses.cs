@@ -519,7 +519,8 @@ namespace Microsoft.Research.NativeImage
         }
 
         /// <summary>
-        /// When throwIfNull is false and no image is held, zero is returned without calling Get.
+        /// When throwIfNull is false and no image is held, zero is returned without calling Get;
+        /// otherwise Get throws ObjectDisposedException when no image is held.
         /// </summary>
         unsafe protected IntPtr GetImageIntPtr([MarshalAs(UnmanagedType.U1)] bool throwIfNull)
         {
@@ -527,7 +528,7 @@ namespace Microsoft.Research.NativeImage
             {
                 return new IntPtr(0);
             }
-            return new IntPtr(GetImage());
+            return new IntPtr(image_.Get());
         }
 
         protected unsafe NativeTypes.IImageReaderWriter* GetImage()
